@@ -32,7 +32,7 @@ namespace GameRuntimeDownloader
         // ---- 构造 ----
         public MainForm()
         {
-            _apiBaseUrl = (ConfigurationManager.AppSettings["ApiBaseUrl"] ?? "https://www.runtime-host.example").TrimEnd('/');
+            _apiBaseUrl = (ConfigurationManager.AppSettings["ApiBaseUrl"] ?? EmbeddedConfig.ApiBaseUrl).TrimEnd('/');
             _downloadDir = Path.Combine(Application.StartupPath, "GameRuntimeDownloads");
             Directory.CreateDirectory(_downloadDir);
             System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
