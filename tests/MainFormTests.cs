@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
@@ -41,13 +40,13 @@ namespace GameRuntimeDownloader.Tests
             _form.Dispose();
             _host.Close();
             Registry.LocalMachine.DeleteSubKeyTree(UninstallPath + TestKeyName, false);
-            Registry.LocalMachine.DeleteSubKeyTree(UninstallPath + FileStem(UniversalRow), false);
+            Registry.LocalMachine.DeleteSubKeyTree(UninstallPath + Path.GetFileNameWithoutExtension(UniversalFile), false);
         }
 
         private DataGridView Grid => (DataGridView)Member("_grid");
         private string StatusText => ((Label)Member("_statusLabel")).Text;
         private int UniversalRow => _catalog.FindIndex(r => (string)r["architecture"] == "x86/x64");
-        private string FileStem(int row) => Path.GetFileNameWithoutExtension((string)_catalog[row]["fileName"]);
+        private string UniversalFile => Path.Combine(DownloadDir, (string)_catalog[UniversalRow]["fileName"]);
         private object Cell(int row, string column) => Grid.Rows[row].Cells[column].Value;
 
         private object Member(string name, params object[] args)
@@ -110,13 +109,13 @@ namespace GameRuntimeDownloader.Tests
             Refresh();
             Click(UniversalRow, "DownloadBtn");
             Pump(() => (string)Cell(UniversalRow, "DownloadBtn") == "已下载");
-            Assert.Equal(_installer, File.ReadAllBytes(Path.Combine(DownloadDir, (string)_catalog[UniversalRow]["fileName"])));
+            Assert.Equal(_installer, File.ReadAllBytes(UniversalFile));
         }
 
         [Fact]
         public void InstallButtonRunsTheDownloadedInstaller()
         {
-            File.WriteAllBytes(Path.Combine(DownloadDir, (string)_catalog[UniversalRow]["fileName"]), _installer);
+            File.WriteAllBytes(UniversalFile, _installer);
             Refresh();
             Click(UniversalRow, "InstallBtn");
             Pump(() => { Refresh(); return (string)Cell(UniversalRow, "Status") == "✓ 已安装"; }, 30);
