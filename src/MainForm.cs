@@ -414,7 +414,10 @@ namespace GameRuntimeDownloader
                 else if (columnName == "InstallBtn")
                 {
                     if (File.Exists(runtime.LocalFilePath))
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(runtime.LocalFilePath) { UseShellExecute = true });
+                    {
+                        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(runtime.LocalFilePath) { UseShellExecute = true }); }
+                        catch (System.ComponentModel.Win32Exception ex) { MessageBox.Show($"安装程序启动失败: {ex.Message}", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+                    }
                     else
                         MessageBox.Show("安装文件不存在，请先下载。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Threading;
@@ -75,6 +76,23 @@ namespace GameRuntimeDownloader.Tests
             Member("Grid_CellClick", Grid, new DataGridViewCellEventArgs(Grid.Columns[column].Index, row));
         }
 
+        // Clicks a cell and closes the message box that the click shows; returns its caption.
+        private string ClickClosingMessageBox(int row, string column)
+        {
+            string caption = null;
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != _form);
+                    if (box != null) { caption = box.Text; box.Close(); }
+                };
+                timer.Start();
+                Click(row, column);
+            }
+            return caption;
+        }
+
         [Fact]
         public void RefreshListsEveryCatalogRuntime()
         {
@@ -119,6 +137,9 @@ namespace GameRuntimeDownloader.Tests
             Refresh();
             Click(UniversalRow, "InstallBtn");
             Pump(() => { Refresh(); return (string)Cell(UniversalRow, "Status") == "✓ 已安装"; }, 30);
+
+            File.WriteAllText(UniversalFile, "not an installer");
+            Assert.Equal("错误", ClickClosingMessageBox(UniversalRow, "InstallBtn"));
         }
     }
 }
