@@ -434,7 +434,9 @@ namespace GameRuntimeDownloader
             string fileUrl = $"{_apiBaseUrl}{runtime.FileUrl}";
             try
             {
-                byte[] data = await _httpClient.GetByteArrayAsync(fileUrl);
+                byte[] data;
+                using (var response = await _httpClient.GetAsync(fileUrl, HttpCompletionOption.ResponseHeadersRead))
+                    data = await response.EnsureSuccessStatusCode().Content.ReadAsByteArrayAsync();
                 if (!MatchesExpectedHash(data, runtime))
                     throw new InvalidDataException("文件校验失败，哈希值与服务器提供的不一致");
                 File.WriteAllBytes(runtime.LocalFilePath, data);
