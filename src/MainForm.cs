@@ -222,7 +222,7 @@ namespace GameRuntimeDownloader
                         Sha1 = r["sha1"] as string ?? "",
                         RegistryKey = r["registryKey"] as string ?? "",
                         Description = r["description"] as string ?? ""
-                    }).ToList();
+                    }).Select(n => _runtimes.FirstOrDefault(o => o.Id == n.Id && o.DownloadStatus == DownloadStatus.Downloading) ?? n).ToList();
                 }
 
                 await Task.Run(() => ScanRegistry());
