@@ -384,9 +384,7 @@ namespace GameRuntimeDownloader
         private void Grid_CellClick(object sender, DataGridViewCellEventArgs e)
         {
             if (e.RowIndex < 0) return;
-            int id;
-            var tag = _grid.Rows[e.RowIndex].Tag;
-            if (tag is int i) id = i; else return;
+            if (!(_grid.Rows[e.RowIndex].Tag is int id)) return;
             var runtime = _runtimes.FirstOrDefault(r => r.Id == id);
             if (runtime == null) return;
 
@@ -397,9 +395,8 @@ namespace GameRuntimeDownloader
                 if (NeedsArchitecturePrompt(runtime.Architecture))
                 {
                     string sysBit = Environment.Is64BitOperatingSystem ? "64位" : "32位";
-                    string reqArch = runtime.Architecture;
                     var result = MessageBox.Show(
-                        $"我们检测到您的电脑是 {sysBit} 系统，\n您确定要{(columnName == "DownloadBtn" ? "下载" : "安装")} {reqArch} 架构的「{runtime.Name}」吗？\n\n（如有误可忽略该提醒）",
+                        $"我们检测到您的电脑是 {sysBit} 系统，\n您确定要{(columnName == "DownloadBtn" ? "下载" : "安装")} {runtime.Architecture} 架构的「{runtime.Name}」吗？\n\n（如有误可忽略该提醒）",
                         "架构提示", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                     if (result != DialogResult.Yes) return;
                 }
